@@ -42,7 +42,7 @@ namespace Ellano.Core.Helpers
 
                     using (FileStream source = new FileStream(pdffilepath, FileMode.OpenOrCreate))
                     {
-                        using (FileStream destination = new FileStream(newpath, FileMode.OpenOrCreate))
+                        using (FileStream destination = new FileStream(newpath, FileMode.Create))
                         {
                             source.CopyTo(destination);
                         }

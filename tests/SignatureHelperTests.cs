@@ -22,6 +22,7 @@ public class SignatureHelperTests
     [Fact]
     public void SignHtmlSignsWithTheImageInTheBoxAtTheMarker()
     {
+        PdfHelper.CreateFromFile(signed, "<p style='break-after: page'>An older file</p><p>of two pages</p>", true);
         Assert.Equal(signed, SignatureHelper.SignHtml(Request, Html, source, signed, Pfx, "secret", "Approval", "Berlin", "data/sign.png", Marker));
 
         Page page = Verify("Authorised signatory");
