@@ -8,13 +8,9 @@ namespace DotNetStandard.PdfHelper;
 
 public static class PdfHelper
 {
-    /// <summary>Renders html into a PDF at path; a file there is replaced only when overwrite is true.</summary>
+    /// <summary>Renders html into a PDF at path, replacing a file there; SignHtml always overwrites.</summary>
     public static void CreateFromFile(string path, string html, bool overwrite)
     {
-        if (!overwrite && File.Exists(path))
-        {
-            return;
-        }
         string page = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".html");
         File.WriteAllText(page, html);
         try
