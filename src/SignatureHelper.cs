@@ -68,7 +68,8 @@ namespace Ellano.Core.Helpers
             try
             {
                 // The password must not be null because ToCharArray is called on it.
-                var pk12 = new Pkcs12Store(new FileStream(certificate, FileMode.Open, FileAccess.Read), password.ToCharArray());
+                using FileStream certificateStream = new FileStream(certificate, FileMode.Open, FileAccess.Read);
+                var pk12 = new Pkcs12Store(certificateStream, password.ToCharArray());
                 //get alias handle to key store (.PFX certificate)
                 string alias = null;
                 // Takes the first alias that holds a private key. If no alias has a key, alias
@@ -120,13 +121,14 @@ namespace Ellano.Core.Helpers
                 PdfReader reader = new PdfReader(src);
                 // The page count is read from dest first because FileMode.Create truncates dest
                 // here; after this line only src can be read.
-                PdfSigner signer = new PdfSigner(reader, new FileStream(dest, FileMode.Create), new StampingProperties());
+                using FileStream output = new FileStream(dest, FileMode.Create);
+                PdfSigner signer = new PdfSigner(reader, output, new StampingProperties());
                 PdfSignatureAppearance appearance = signer.GetSignatureAppearance();
 
 
                 for (int i = 1; i <= pageCount; ++i)
                 {
-                    PdfDocument document = new PdfDocument(new PdfReader(src));
+                    using PdfDocument document = new PdfDocument(new PdfReader(src));
                     FilteredEventListener listener = new FilteredEventListener();
                     LocationTextExtractionStrategy extractionStrategy = listener.AttachEventListener(new LocationTextExtractionStrategy());
                     PdfCanvasProcessor processor = new PdfCanvasProcessor(listener);
