@@ -169,9 +169,9 @@ namespace Ellano.Core.Helpers
                     {
                         if (!string.IsNullOrEmpty(imageUrl))
                         {
-                            // A "~" path such as "~/img/s.png" becomes "/wwwroot/img/s.png" before
-                            // the file check.
-                            imageUrl = imageUrl.Replace("~", "/wwwroot");
+                            // A "~" path such as "~/img/s.png" becomes "wwwroot/img/s.png", under the
+                            // current directory, before the file check.
+                            imageUrl = imageUrl.Replace("~", "wwwroot");
                             var isFileExists = File.Exists(imageUrl);
                             // A missing image file falls back to a text-only appearance rather
                             // than failing.

@@ -23,7 +23,9 @@ public class SignatureHelperTests
     public void SignHtmlSignsWithTheImageInTheBoxAtTheMarker()
     {
         PdfHelper.CreateFromFile(signed, "<p style='break-after: page'>An older file</p><p>of two pages</p>", true);
-        Assert.Equal(signed, SignatureHelper.SignHtml(Request, Html, source, signed, Pfx, "secret", "Approval", "Berlin", "data/sign.png", Marker));
+        Directory.CreateDirectory("wwwroot");
+        File.Copy("data/sign.png", "wwwroot/sign.png", true);
+        Assert.Equal(signed, SignatureHelper.SignHtml(Request, Html, source, signed, Pfx, "secret", "Approval", "Berlin", "~/sign.png", Marker));
 
         Page page = Verify("Authorised signatory");
         var start = page.GetWords().Single(word => word.Text == Marker).Letters[0].StartBaseLine;
