@@ -133,8 +133,7 @@ namespace Ellano.Core.Helpers
                     LocationTextExtractionStrategy extractionStrategy = listener.AttachEventListener(new LocationTextExtractionStrategy());
                     PdfCanvasProcessor processor = new PdfCanvasProcessor(listener);
                     processor.ProcessPageContent(document.GetPage(i));
-                    IList<TextChunk> locationalResult =
-                                ((LocationTextExtractionStrategy)((FilteredEventListener)processor.GetEventListener()).delegates.ToList<IEventListener>()[0]).locationalResult;
+                    IList<TextChunk> locationalResult = extractionStrategy.locationalResult;
 
                     // Matching is by substring, so a chunk that contains the marker inside longer
                     // text also matches.

@@ -50,8 +50,6 @@ namespace Galmelio.Kernel.Pdf.Canvas.Parser
                 listener.EventOccurred(new TextChunk(word.Text, new TextChunkLocation(new Vector(start.X, start.Y), new Vector(end.X, end.Y))));
             }
         }
-
-        public IEventListener GetEventListener() => listener;
     }
 }
 
