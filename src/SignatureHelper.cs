@@ -137,7 +137,7 @@ namespace Ellano.Core.Helpers
 
                     // Matching is by substring, so a chunk that contains the marker inside longer
                     // text also matches.
-                    List<TextChunk> textchunks = locationalResult.Where(p => p.text.Contains(signfield) == true).ToList();
+                    List<TextChunk> textchunks = locationalResult.Where(p => p.text.Contains(signfield)).ToList();
 
                     Rectangle rect = null;
                     // When several chunks match, the last one sets the rectangle. Across pages,
@@ -171,10 +171,9 @@ namespace Ellano.Core.Helpers
                             // A "~" path such as "~/img/s.png" becomes "wwwroot/img/s.png", under the
                             // current directory, before the file check.
                             imageUrl = imageUrl.Replace("~", "wwwroot");
-                            var isFileExists = File.Exists(imageUrl);
                             // A missing image file falls back to a text-only appearance rather
                             // than failing.
-                            if (isFileExists)
+                            if (File.Exists(imageUrl))
                             {
                                 var imageData = ImageDataFactory.Create(imageUrl);
                                 appearance
