@@ -92,7 +92,7 @@ namespace Ellano.Core.Helpers
                 }
 
                 // Signing always uses SHA-256 with CAdES, whatever the store holds.
-                return Sign(request,pdffilepath, newpath, x509Chain, pk, "SHA-256", Galmelio.Signatures.PdfSigner.CryptoStandard.CADES, reason, location,signfield,imageurl);
+                return Sign(request,pdffilepath, newpath, x509Chain, pk, "SHA-256", PdfSigner.CryptoStandard.CADES, reason, location,signfield,imageurl);
             }
             catch(Exception)
             {
@@ -104,7 +104,7 @@ namespace Ellano.Core.Helpers
         /// <summary>
         /// Returns dest on success and an empty string on any exception.
         /// </summary>
-        public static string Sign(SelectRequest request,string src, string dest,X509Certificate[] chain, ICipherParameters pk, string digestAlgorithm, Galmelio.Signatures.PdfSigner.CryptoStandard subfilter, string reason,String location, string signfield,string imageUrl)
+        public static string Sign(SelectRequest request,string src, string dest,X509Certificate[] chain, ICipherParameters pk, string digestAlgorithm, PdfSigner.CryptoStandard subfilter, string reason,string location, string signfield,string imageUrl)
         {
             try
             {
