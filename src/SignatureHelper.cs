@@ -133,11 +133,10 @@ namespace Ellano.Core.Helpers
                     LocationTextExtractionStrategy extractionStrategy = listener.AttachEventListener(new LocationTextExtractionStrategy());
                     PdfCanvasProcessor processor = new PdfCanvasProcessor(listener);
                     processor.ProcessPageContent(document.GetPage(i));
-                    IList<TextChunk> locationalResult = extractionStrategy.locationalResult;
 
                     // Matching is by substring, so a chunk that contains the marker inside longer
                     // text also matches.
-                    List<TextChunk> textchunks = locationalResult.Where(p => p.text.Contains(signfield)).ToList();
+                    List<TextChunk> textchunks = extractionStrategy.locationalResult.Where(p => p.text.Contains(signfield)).ToList();
 
                     Rectangle rect = null;
                     // When several chunks match, the last one sets the rectangle. Across pages,
